@@ -4,6 +4,7 @@ using System.Linq;
 using Agilent.Etms.MeasurementDrivers.Interfaces;
 using Agilent.Dalvinor.MfgTools.MfgUtils;
 using Agilent.CalTest.Common;
+using CommonTypes = Agilent.CalTest.Common.CommonTypes;
 
 namespace Agilent.Dalvinor.MfgTools.SlugUtils
 {

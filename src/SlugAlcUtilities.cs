@@ -627,7 +627,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
             // FindBestState sets mFreqIndex here because GetNoiseDistFigure reads it to look up
             // defaults.
             mFreqIndex = freqIndex;
-            if (mRfChainIndexArray[freqIndex] >= 375)
+            if (mRfChainIndexArray[freqIndex] < 375)
                 currentAttenState = FindBestStateHetBand(totalAtten, currentAttenState, ref attensMaxed);
             else
             {

@@ -30,6 +30,7 @@ namespace Agilent.Dalvinor.MfgTools.MfgUtils
         private Dictionary<string, List<double>> mCalArrays = new Dictionary<string, List<double>>();
         private Dictionary<string, List<List<double>>> mTwoDimCalArrays = new Dictionary<string, List<List<double>>>();
         private Dictionary<string, double> mAbusVolts = new Dictionary<string, double>();
+        private double mLevelAttenuation_dB;
 
         public InMemorySlugAdjustment(string modelNumber, string fwRev, double frequency_MHz)
         {
@@ -56,7 +57,11 @@ namespace Agilent.Dalvinor.MfgTools.MfgUtils
         /// <summary>
         /// The attenuation in dB at which the level loop's integrator reads 0 V.
         /// </summary>
-        public double LevelAttenuation_dB { get; set; }
+        public double LevelAttenuation_dB
+        {
+            get { return mLevelAttenuation_dB; }
+            set { mLevelAttenuation_dB = value; }
+        }
 
         public double ReadLatch(string latchName)
         {
@@ -100,7 +105,7 @@ namespace Agilent.Dalvinor.MfgTools.MfgUtils
             if (node == mAlcIntegratorNode)
             {
                 double atten_dB = mAttenWeights.Sum(atten => (ReadLatch(atten.Key + "_0032") + ReadLatch(atten.Key + "_0")) * atten.Value);
-                return (atten_dB - LevelAttenuation_dB) / mIntNodeGain_dbPerVolt;
+                return (atten_dB - mLevelAttenuation_dB) / mIntNodeGain_dbPerVolt;
             }
             double volts;
             return mAbusVolts.TryGetValue(node, out volts) ? volts : 0;

@@ -51,7 +51,7 @@ namespace Agilent.CalTest.Common.CommonTypes
         /// </summary>
         public void ApplySetting(double value)
         {
-            double steps = MiscUtils.pround((MiscUtils.clip(value, mSettingLowerLimit, mSettingUpperLimit) - mSettingLowerLimit) / mStep, 0);
+            double steps = MiscUtils.pround((value - mSettingLowerLimit) / mStep, 0);
             mSettingValue = MiscUtils.clip(mSettingLowerLimit + steps * mStep, mSettingLowerLimit, mSettingUpperLimit);
             mDut.WriteLatch(mLatchName, mSettingValue);
         }

@@ -109,6 +109,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
                         linearray = lineRead.Split(new Char[] { ',' });
                         mAT1Default.Add(Convert.ToDouble(linearray[1]));
                     } while (MyReader.EndOfStream != true);
+                    MyReader.Close();
 
                     inStream = new System.IO.FileStream(@"C:\AT2Default.csv",
                                                         System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -121,6 +122,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
                         linearray = lineRead.Split(new Char[] { ',' });
                         mAT2Default.Add(Convert.ToDouble(linearray[1]));
                     } while (MyReader.EndOfStream != true);
+                    MyReader.Close();
 
                     inStream = new System.IO.FileStream(@"C:\AT3Default.csv",
                                                         System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -133,6 +135,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
                         linearray = lineRead.Split(new Char[] { ',' });
                         mAT3Default.Add(Convert.ToDouble(linearray[1]));
                     } while (MyReader.EndOfStream != true);
+                    MyReader.Close();
 
                     inStream = new System.IO.FileStream(@"C:\Tops1Default.csv",
                                                         System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -145,6 +148,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
                         linearray = lineRead.Split(new Char[] { ',' });
                         mTops1Default.Add(Convert.ToDouble(linearray[1]));
                     } while (MyReader.EndOfStream != true);
+                    MyReader.Close();
 
                     inStream = new System.IO.FileStream(@"C:\Tops2Default.csv",
                                                         System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -157,10 +161,12 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
                         linearray = lineRead.Split(new Char[] { ',' });
                         mTops2Default.Add(Convert.ToDouble(linearray[1]));
                     } while (MyReader.EndOfStream != true);
+                    MyReader.Close();
                 }
                 catch (Exception ex)
                 {
                     LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Results, ex.Message);
+                    throw;
                 }
             }
             else

@@ -41,8 +41,8 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
         /// </summary>
         public static void DownloadDefaultArray(ISlugAdjustment dut, string readFileLocation, string calArrayName)
         {
-            FileStream fileStream = new FileStream(readFileLocation, FileMode.Open, FileAccess.Read);
-            StreamReader reader = new StreamReader(fileStream);
+            using FileStream fileStream = new FileStream(readFileLocation, FileMode.Open, FileAccess.Read);
+            using StreamReader reader = new StreamReader(fileStream);
             string tempString;
             List<double> arrayValues = new List<double>();
 

@@ -54,6 +54,7 @@ namespace SlugUtils.Tests
                 Assert.Equal(new[] { "1.5", "-2", "7" }, File.ReadAllLines(file));
                 SlugUtilities.DownloadDefaultArray(dut, file, "SRC_TEST_DEFAULT");
                 Assert.Equal(new List<double> { 1.5, -2, 7 }, dut.GetCalArray("SRC_TEST_DEFAULT"));
+                new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
             finally
             {

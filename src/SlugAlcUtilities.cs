@@ -80,7 +80,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
         private void fillArrays()
         {
             mRfChainIndexArray = mDut.GetCalArray(mNames.FrequencyIndexArrayName);
-            mRefDacArray = mDut.GetTwoDimCalArray("SRC_REF_DAC");
+            mRefDacArray = mDut.GetTwoDimCalArray(mNames.RefDacArrayName);
             mCalArraysLoaded = true;
         }
         private void fillDefaultArrays()

@@ -387,11 +387,10 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "IQ Circle Point 2 " + Pt2);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "IQ Circle Point 4 " + Pt4);
             LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "IQ Circle Point 6 " + Pt6);
-            // These reads use the cached mNames, which is the same object GetNames returned above.
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "I Gain DAC " + Instrument.ReadLatch(mNames.IGainDacName));
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "Q Gain DAC " + Instrument.ReadLatch(mNames.QGainDacName));
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "I Feldspar Gain " + Instrument.ReadLatch(mNames.IFeldsparGain));
-            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "Q Feldspar Gain " + Instrument.ReadLatch(mNames.QFeldsparGain));
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "I Gain DAC " + Instrument.ReadLatch(names.IGainDacName));
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "Q Gain DAC " + Instrument.ReadLatch(names.QGainDacName));
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "I Feldspar Gain " + Instrument.ReadLatch(names.IFeldsparGain));
+            LoggingUtils.WriteTextBasedOnVerbosity(LogVerbosityEnum.Debug, "Q Feldspar Gain " + Instrument.ReadLatch(names.QFeldsparGain));
 
             return (Pt2 + Pt6 - (Pt0 + Pt4));
         }

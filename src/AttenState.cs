@@ -133,8 +133,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
         {
             // Deep copy through the cloning constructor, so the clone shares no stage objects with
             // this state.
-            AttenState atten = new AttenState(this.AT1, this.AT2, this.AT3, this.T1, this.T2);
-            return atten;
+            return new AttenState(this.AT1, this.AT2, this.AT3, this.T1, this.T2);
         }
 
         /// <summary>

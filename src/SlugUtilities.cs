@@ -109,19 +109,16 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
         {
             SlugNames names = GetNames(dut);
             // Any latch value other than 1 reads as closed.
-            bool alcopen = (dut.ReadLatch(names.AlcOpenLoopLatchHi) == 1);
-            return alcopen;
+            return dut.ReadLatch(names.AlcOpenLoopLatchHi) == 1;
         }
         // ************* Measurement Utilities ***********************
 
         public static double ReadAndAverage(string sDetectionNode, ISlugAdjustment dut)
         {
             double average = 0;
-            double[] num = new double[10];
             for (int i = 0; i < 10; i++)
             {
-                num[i] = dut.ReadAbus(sDetectionNode, 1, NOM_MODULATOR_LOSS, NOM_MODULATOR_LOSS);
-                average = average + num[i];
+                average += dut.ReadAbus(sDetectionNode, 1, NOM_MODULATOR_LOSS, NOM_MODULATOR_LOSS);
             }
             average /= 10;
             return average;

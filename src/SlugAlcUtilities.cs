@@ -491,22 +491,22 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
             // The cal value packs five fields into 10 bits, MSB first: AT1 (3 bits), AT2 (3),
             // Tops1 (2), Tops2 (2). Example: 0b1010110110 = 694 gives AT1=5, AT2=3, Tops1=1,
             // Tops2=2.
-            string temp1 = Convert.ToString(calValue, 2);
+            string calBits = Convert.ToString(calValue, 2);
             // Left-pad to 10 digits so the fixed substring offsets below line up with the fields;
             // a negative or >1023 value ends up longer than 10 and is rejected.
-            while (temp1.Length < 10)
+            while (calBits.Length < 10)
             {
-                temp1 = "0" + temp1;
+                calBits = "0" + calBits;
             }
-            if (temp1.Length != 10)
+            if (calBits.Length != 10)
             {
                 throw (new Exception("int too big in SlugALCUtilities.ParseALCAttens"));
             }
 
-            tops2 = Convert.ToInt16(temp1.Substring(8, 2),2);
-            tops1 = Convert.ToInt16(temp1.Substring(6, 2),2);
-            AT2 = Convert.ToInt16(temp1.Substring(3, 3), 2);
-            AT1 = Convert.ToInt16(temp1.Substring(0, 3), 2);
+            tops2 = Convert.ToInt16(calBits.Substring(8, 2),2);
+            tops1 = Convert.ToInt16(calBits.Substring(6, 2),2);
+            AT2 = Convert.ToInt16(calBits.Substring(3, 3), 2);
+            AT1 = Convert.ToInt16(calBits.Substring(0, 3), 2);
 
         }
         private int MergeALCAttens( int AT1, int AT2,int tops1,int tops2)
@@ -514,38 +514,37 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
 
             // Packs in the same AT1|AT2|Tops1|Tops2 order that ParseALCAttens unpacks; AT1 is the
             // leading field, so it needs no padding, only the 3-bit limit.
-            string temp1st = Convert.ToString(AT1, 2);
-            if (temp1st.Length > 3)
+            string at1Bits = Convert.ToString(AT1, 2);
+            if (at1Bits.Length > 3)
             {
                 throw (new Exception("int AT1 is too big in MergeALCAttens"));
             }
 
-            string temp2nd = Convert.ToString(AT2, 2);
-            while (temp2nd.Length < 3)
+            string at2Bits = Convert.ToString(AT2, 2);
+            while (at2Bits.Length < 3)
             {
-                temp2nd = "0" + temp2nd;
+                at2Bits = "0" + at2Bits;
             }
-            if (temp2nd.Length != 3)
+            if (at2Bits.Length != 3)
                 throw (new Exception("int AT2 is too big in MergeALCAttens"));
 
-            string temp3rd = Convert.ToString(tops1, 2);
-            while (temp3rd.Length < 2)
+            string tops1Bits = Convert.ToString(tops1, 2);
+            while (tops1Bits.Length < 2)
             {
-                temp3rd = "0" + temp3rd;
+                tops1Bits = "0" + tops1Bits;
             }
-            if (temp3rd.Length != 2)
+            if (tops1Bits.Length != 2)
                 throw (new Exception("int tops1 is too big in MergeALCAttens"));
 
-            string temp4th = Convert.ToString(tops2, 2);
-            while (temp4th.Length < 2)
+            string tops2Bits = Convert.ToString(tops2, 2);
+            while (tops2Bits.Length < 2)
             {
-                temp4th = "0" + temp4th;
+                tops2Bits = "0" + tops2Bits;
             }
-            if (temp4th.Length != 2)
+            if (tops2Bits.Length != 2)
                 throw (new Exception("int tops2 is too big in MergeALCAttens"));
 
-            string temp5th = temp1st + temp2nd + temp3rd + temp4th;
-            return Convert.ToInt16(temp5th, 2);
+            return Convert.ToInt16(at1Bits + at2Bits + tops1Bits + tops2Bits, 2);
         }
         public AttenState DefaultALCAttens(int freqIndex, bool alcClosed)
         {

@@ -86,7 +86,7 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
         private void fillDefaultArrays()
         {
            
-            // Firmware revisions that sort at or below this string by ordinal comparison read the
+            // Firmware revisions that sort at or below this string in culture-sensitive order read the
             // defaults from local CSV files; later ones read them from the instrument cal arrays.
             // The comparison is lexical, not numeric.
             if (string.Compare(mDut.FWRev, "A.05.00_P0030") < 1)

@@ -654,31 +654,31 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
 
                     tempState = (AttenState)currentAttenState.Clone();
 
-                    for (int i1 = (int)currentAttenState.AT1.minRecomendedSetting; i1 <= currentAttenState.AT1.maxRecomendedSetting; i1++)
+                    for (int at1 = (int)currentAttenState.AT1.minRecomendedSetting; at1 <= currentAttenState.AT1.maxRecomendedSetting; at1++)
                     {
 
-                        for (int i3 = (int)currentAttenState.AT2.minRecomendedSetting; i3 <= currentAttenState.AT2.maxRecomendedSetting; i3++)
+                        for (int at2 = (int)currentAttenState.AT2.minRecomendedSetting; at2 <= currentAttenState.AT2.maxRecomendedSetting; at2++)
                         {
 
 
                             // AT3 starts at its absolute minimum, not the recommended one. A
                             // candidate below the recommended AT3 is accepted only when every
                             // other stage is at its recommended minimum.
-                            for (int i5 = (int)currentAttenState.AT3.minSetting; i5 <= currentAttenState.AT3.maxRecomendedSetting; i5++)
+                            for (int at3 = (int)currentAttenState.AT3.minSetting; at3 <= currentAttenState.AT3.maxRecomendedSetting; at3++)
                             {
 
-                                for (int i7 = (int)currentAttenState.T1.minRecomendedSetting; i7 <= currentAttenState.T1.maxRecomendedSetting; i7++)
+                                for (int t1 = (int)currentAttenState.T1.minRecomendedSetting; t1 <= currentAttenState.T1.maxRecomendedSetting; t1++)
                                 {
 
 
-                                    for (int i9 = (int)currentAttenState.T2.minRecomendedSetting; i9 <= currentAttenState.T2.maxRecomendedSetting; i9++)
+                                    for (int t2 = (int)currentAttenState.T2.minRecomendedSetting; t2 <= currentAttenState.T2.maxRecomendedSetting; t2++)
                                     {
 
-                                        tempState.AT1.setting = i1;
-                                        tempState.AT2.setting = i3;
-                                        tempState.AT3.setting = i5;
-                                        tempState.T1.setting = i7;
-                                        tempState.T2.setting = i9;
+                                        tempState.AT1.setting = at1;
+                                        tempState.AT2.setting = at2;
+                                        tempState.AT3.setting = at3;
+                                        tempState.T1.setting = t1;
+                                        tempState.T2.setting = t2;
                                         // The search is an exhaustive five-level sweep; its cost
                                         // is the product of all recommended ranges. Ties keep the
                                         // first one found.
@@ -732,19 +732,19 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
 
                 tempState = (AttenState)CAS.Clone();
 
-                for (int i1 = (int)CAS.AT1.minRecomendedSetting; i1 <= CAS.AT1.maxRecomendedSetting; i1++)
+                for (int at1 = (int)CAS.AT1.minRecomendedSetting; at1 <= CAS.AT1.maxRecomendedSetting; at1++)
                 {
 
-                    for (int i3 = (int)CAS.AT2.minRecomendedSetting; i3 <= CAS.AT2.maxRecomendedSetting; i3++)
+                    for (int at2 = (int)CAS.AT2.minRecomendedSetting; at2 <= CAS.AT2.maxRecomendedSetting; at2++)
                     {
 
 
-                        for (int i5 = (int)CAS.AT3.minSetting; i5 <= CAS.AT3.maxRecomendedSetting; i5++)
+                        for (int at3 = (int)CAS.AT3.minSetting; at3 <= CAS.AT3.maxRecomendedSetting; at3++)
                         {
 
-                            tempState.AT1.setting = i1;
-                            tempState.AT2.setting = i3;
-                            tempState.AT3.setting = i5;
+                            tempState.AT1.setting = at1;
+                            tempState.AT2.setting = at2;
+                            tempState.AT3.setting = at3;
 
                             if (tempState.first3AttensdB() == first3Atten && (tempState.AT3.setting > tempState.AT3.minRecomendedSetting || ((tempState.AT1.setting == tempState.AT1.minRecomendedSetting) && (tempState.AT2.setting == tempState.AT2.minRecomendedSetting))))
                             {

@@ -602,11 +602,11 @@ namespace Agilent.Dalvinor.MfgTools.SlugUtils
             tops2position = (attenState.T2.setting - mTops2Default[mFreqIndex]) * attenState.T2.dBperBit + tops1position;
             // Positions are cumulative dB offsets from the defaults through the chain. Negative
             // offsets are folded positive at half weight. Example: -4 dB counts as 2.
-            att2position = att2position >= 0 ? att2position : att2position *= -.5;//make rails half as important
-            att1position = att1position >= 0 ? att1position : att1position *= -.5;
-            att3position = att3position >= 0 ? att3position : att3position *= -.5;
-            tops1position = tops1position >= 0 ? tops1position : tops1position *= (-.5);
-            tops2position = tops2position >= 0 ? tops2position : tops2position *= (-.5);
+            att2position = att2position >= 0 ? att2position : att2position * -.5;//make rails half as important
+            att1position = att1position >= 0 ? att1position : att1position * -.5;
+            att3position = att3position >= 0 ? att3position : att3position * -.5;
+            tops1position = tops1position >= 0 ? tops1position : tops1position * -.5;
+            tops2position = tops2position >= 0 ? tops2position : tops2position * -.5;
 
             tempVal = att1position + att2position + att3position;
             // In the het band the Tops stages are not searched, so they are left out of the

@@ -8,7 +8,7 @@ namespace SlugUtils.Tests
     {
         private static void AssertSettings(AttenState state, double at1, double at2, double at3, double t1, double t2)
         {
-            Assert.Equal(new[] { at1, at2, at3, t1, t2 }, new[] { state.settingAT1, state.settingAT2, state.settingAT3, state.settingT1, state.settingT2 });
+            Assert.Equal(new[] { at1, at2, at3, t1, t2 }, SlugAlcUtilitiesTests.Settings(state));
         }
 
         [Fact]

@@ -41,13 +41,18 @@ namespace SlugUtils.Tests
             return dut;
         }
 
-        private static double[] Latches(ISlugAdjustment dut)
+        private static string[] AttenLatchNames(ISlugAdjustment dut)
         {
             SlugNames names = SlugUtilities.GetNames(dut);
-            return new[] { names.AT1Name, names.AT2Name, names.AT3Name, names.T1Name, names.T2Name }.Select(dut.ReadLatch).ToArray();
+            return new[] { names.AT1Name, names.AT2Name, names.AT3Name, names.T1Name, names.T2Name };
         }
 
-        private static double[] Settings(AttenState state)
+        private static double[] Latches(ISlugAdjustment dut)
+        {
+            return AttenLatchNames(dut).Select(dut.ReadLatch).ToArray();
+        }
+
+        internal static double[] Settings(AttenState state)
         {
             return new[] { state.settingAT1, state.settingAT2, state.settingAT3, state.settingT1, state.settingT2 };
         }
@@ -59,8 +64,7 @@ namespace SlugUtils.Tests
 
         private static void WriteLatches(ISlugAdjustment dut, params double[] settings)
         {
-            SlugNames names = SlugUtilities.GetNames(dut);
-            string[] latches = { names.AT1Name, names.AT2Name, names.AT3Name, names.T1Name, names.T2Name };
+            string[] latches = AttenLatchNames(dut);
             for (int stage = 0; stage < 5; stage++)
                 dut.WriteLatch(latches[stage], settings[stage]);
         }
